@@ -286,7 +286,7 @@ namespace Rendario.Mail
 					}
 					// Waits on the stop signal, not a plain sleep, so Stop ends the back-off at
 					// once.
-					if (WaitStopped(timeout * 1000))
+					if (base.WaitStopped(timeout * 1000))
 					{
 						return;
 					}
