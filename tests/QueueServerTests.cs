@@ -90,7 +90,7 @@ namespace Rendario.Mail.Tests
 		public void Dispose()
 		{
 			server.Stop(10000);
-			host.Close();
+			host.Abort();
 			Directory.Delete(folder, true);
 		}
 
@@ -221,7 +221,11 @@ namespace Rendario.Mail.Tests
 			bool changed = false;
 			monitor.SettingsChanged += () => changed = true;
 			monitor.Start(fileName);
-			File.WriteAllText(fileName, File.ReadAllText(fileName).Replace("P1D", "PT2H"));
+			// Rewritten as another program would: a write in this process races Mono's sharing check
+			// against the monitor's read, so the new file is written under another name and moved.
+			File.WriteAllText(fileName + ".new", File.ReadAllText(fileName).Replace("P1D", "PT2H"));
+			File.Delete(fileName);
+			File.Move(fileName + ".new", fileName);
 			WaitFor(() => changed && monitor.Settings.MaxJobAge == TimeSpan.FromHours(2));
 			monitor.Stop();
 		}
