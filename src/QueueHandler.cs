@@ -18,6 +18,8 @@ namespace Rendario.Mail
 		private readonly ILogger logger;
 		private NewJobHandler newJobHandler;
 		private bool isStarted;
+		// The file name of the job in hand, until the next job is taken from the queue
+		private string currentFileName;
 
 		public QueueHandler(ILogger inLogger)
 		{
@@ -54,8 +56,12 @@ namespace Rendario.Mail
 			}
 			lock (jobsQueue)
 			{
-				// The folder rescan reports the same file again while it is still queued; a file
-				// name already in the queue, compared ignoring case, is not added twice.
+				// The folder rescan reports the same file again while it is still queued or in hand; a
+				// file name already in the queue or in hand, compared ignoring case, is not added twice.
+				if (fileName.Equals(currentFileName, StringComparison.OrdinalIgnoreCase))
+				{
+					return;
+				}
 				foreach (KeyValuePair<MailJob, string> element in jobsQueue)
 				{
 					if (element.Value.Equals(fileName, StringComparison.OrdinalIgnoreCase))
@@ -123,9 +129,11 @@ namespace Rendario.Mail
 						KeyValuePair<MailJob, string>? element = null;
 						lock (jobsQueue)
 						{
+							currentFileName = null;
 							if (jobsQueue.Count > 0)
 							{
 								element = jobsQueue.Dequeue();
+								currentFileName = element.Value.Value;
 							}
 						}
 						if (element == null)

@@ -92,11 +92,14 @@ namespace Rendario.Mail
 			}
 			try
 			{
-				// A faulted channel can't be closed gracefully, so it is only released by Abort
-				// below.
+				// A faulted channel can't be closed gracefully, so it is released by Abort instead.
 				if (communication.State != CommunicationState.Faulted)
 				{
 					communication.Close();
+				}
+				else
+				{
+					communication.Abort();
 				}
 			}
 			catch (Exception e)

@@ -94,11 +94,11 @@ namespace Rendario.Mail.Tests
 			Directory.Delete(folder, true);
 		}
 
-		// Jobs are written before the start, so the rescan at start finds them; the next rescan
-		// comes after the test.
-		private void Start()
+		// Jobs are written before the start, so the rescan at start finds them; unless the test asks
+		// for a shorter one, the next rescan comes after the test.
+		private void Start(int rescanTimeoutSeconds = 60)
 		{
-			server.Start(settings, new SenderContractClient(settings.SenderServerSettings, this), 60);
+			server.Start(settings, new SenderContractClient(settings.SenderServerSettings, this), rescanTimeoutSeconds);
 		}
 
 		// Writes a job whose subject is its name, with an attachment file for each content given
@@ -189,6 +189,20 @@ namespace Rendario.Mail.Tests
 			Assert.InRange(stopwatch.ElapsedMilliseconds, 0, 2000);
 			Assert.Single(sender.Mails);
 			Assert.Equal(new[] { Path.Combine(folder, "job2.xml") }, Directory.GetFiles(folder));
+		}
+
+		[Fact]
+		public void SendsAJobOnceThoughRescansFindItDuringTheBackOff()
+		{
+			SendResult busy = new SendResult { Result = OperationResult.ClientIsBusy };
+			sender.Answers.Enqueue(busy);
+			sender.Answers.Enqueue(busy);
+			WriteJob("job1", DateTimeOffset.Now, false);
+			// Rescans every second during the 1 s and 5 s back-off waits
+			Start(1);
+			WaitFor(FolderIsEmpty);
+			Thread.Sleep(1000);
+			Assert.Single(sender.Mails);
 		}
 
 		[Fact]
