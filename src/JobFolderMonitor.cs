@@ -22,7 +22,7 @@ namespace Rendario.Mail
 			// Only renames wake the scan, so a job file that is created or written in place is
 			// found by the periodic rescan, not at once.
 			folderWatcher.Renamed += new RenamedEventHandler(OnRenamed);
-			folderWatcher.Filter = "job*." + "xml";
+			folderWatcher.Filter = "job*.xml";
 		}
 
 		public int RescanTimeoutSeconds { get; private set; }
@@ -70,7 +70,7 @@ namespace Rendario.Mail
 		{
 			// The rescan pattern "job*.xml" can also match longer extensions such as ".xmlx" on
 			// Windows, so the exact extension is checked again here, ignoring case.
-			return String.Compare(Path.GetExtension(fileName), '.' + "xml", true) == 0;
+			return String.Compare(Path.GetExtension(fileName), ".xml", true) == 0;
 		}
 
 		private void ProcessExistingJobFiles()
@@ -78,7 +78,7 @@ namespace Rendario.Mail
 			string[] files;
 			try
 			{
-				files = Directory.GetFiles(folderWatcher.Path, "job*." + "xml");
+				files = Directory.GetFiles(folderWatcher.Path, "job*.xml");
 			}
 			catch
 			{
